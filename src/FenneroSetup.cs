@@ -484,15 +484,21 @@ internal static class FenneroSetup
             {
             }
         }
+        if (showMessage)
+        {
+            Say("valdabex удалён с компьютера." + "\n\n" +
+                "Аккаунт и переписка остаются на сервере — при повторной установке вход сохранится.", false);
+        }
         // Приложение не может удалить себя, пока оно запущено, — папку
         // установки удаляет скрытый cmd.exe после короткой паузы.
         try
         {
             // The running exe sits inside InstallDir and cannot be deleted while this process is
             // alive, so a detached hidden cmd.exe waits about two seconds (three pings one second
-            // apart) and then removes the whole folder, including the profile even when purge is
-            // false.
-            string args = "/c ping 127.0.0.1 -n 3 > nul & rmdir /s /q \"" + InstallDir + "\"";
+            // apart) and then removes the whole folder on purge, or only the program's files
+            // otherwise, so the profile with the login stays.
+            string args = "/c ping 127.0.0.1 -n 3 > nul & " + (purge ? "rmdir /s /q \"" + InstallDir + "\""
+                : "del /f /q \"" + TargetExe + "\" \"" + Path.Combine(InstallDir, "version.txt") + "\"");
             ProcessStartInfo psi = new ProcessStartInfo("cmd.exe", args);
             psi.UseShellExecute = false;
             psi.CreateNoWindow = true;
@@ -501,11 +507,6 @@ internal static class FenneroSetup
         }
         catch (Exception)
         {
-        }
-        if (showMessage)
-        {
-            Say("valdabex удалён с компьютера." + "\n\n" +
-                "Аккаунт и переписка остаются на сервере — при повторной установке вход сохранится.", false);
         }
     }
 
@@ -552,7 +553,7 @@ internal static class FenneroSetup
             ToolStripMenuItem version = new ToolStripMenuItem("Версия: " + Version, null, delegate { FenneroSetup.LaunchBrowser(); });
             ToolStripMenuItem uninstall = new ToolStripMenuItem("Удалить valdabex", null, delegate
             {
-                // Uninstall starts the delayed folder removal, and ExitThread then ends the loop
+                // Uninstall starts the delayed removal of the files, and ExitThread then ends the loop
                 // so the exe is unlocked before cmd.exe deletes it.
                 FenneroSetup.Uninstall(false, true);
                 ExitThread();
