@@ -69,10 +69,15 @@ internal sealed class User
         Assert.True(p.WaitForExit(60000), args + " did not end");
     }
 
-    // A value of HKCU as Mono keeps it: one values.xml per key, key names in lower case.
+    // The file in which Mono keeps an HKCU key: one values.xml per key, key names in lower case.
+    public string RegFile(string key)
+    {
+        return Path.Combine(Home, ".mono/registry/CurrentUser", key.ToLowerInvariant().Replace('\\', '/'), "values.xml");
+    }
+
     public string Reg(string key, string name)
     {
-        string file = Path.Combine(Home, ".mono/registry/CurrentUser", key.ToLowerInvariant().Replace('\\', '/'), "values.xml");
+        string file = RegFile(key);
         if (!File.Exists(file))
         {
             return null;
@@ -157,7 +162,7 @@ public class UserRunsTheProgram
     public void UninstallStringRemovesEntryAutostartAndProgramButKeepsProfile()
     {
         User user = Installed();
-        string runValues = Path.Combine(user.Home, ".mono/registry/CurrentUser/software/microsoft/windows/currentversion/run/values.xml");
+        string runValues = user.RegFile(RunKey);
         Directory.CreateDirectory(Path.GetDirectoryName(runValues));
         File.WriteAllText(runValues, "<values><value name=\"valdabex\" type=\"string\">\"" + user.TargetExe + "\" /tray</value></values>");
         string command = user.Reg(UninstallKey, "UninstallString");
