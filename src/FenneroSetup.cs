@@ -474,10 +474,9 @@ internal static class FenneroSetup
         {
             try
             {
-                string profile = Path.Combine(InstallDir, "profile");
-                if (Directory.Exists(profile))
+                if (Directory.Exists(ProfileDir))
                 {
-                    Directory.Delete(profile, true);
+                    Directory.Delete(ProfileDir, true);
                 }
             }
             catch (Exception)
