@@ -154,7 +154,7 @@ internal static class FenneroSetup
     private static string Diag()
     {
         StringBuilder sb = new StringBuilder();
-        sb.AppendLine("valdabex 2.0.1");
+        sb.AppendLine(AppName + " " + Version);
         sb.AppendLine("exe: " + SelfExe);
         sb.AppendLine("install dir: " + InstallDir);
         sb.AppendLine("profile dir: " + ProfileDir);
