@@ -539,22 +539,22 @@ internal static class FenneroSetup
 
             ContextMenuStrip menu = new ContextMenuStrip();
 
-            ToolStripMenuItem open = new ToolStripMenuItem("Открыть valdabex", null, delegate { FenneroSetup.LaunchBrowser(); });
+            ToolStripMenuItem open = new ToolStripMenuItem("Открыть valdabex", null, delegate { LaunchBrowser(); });
             open.Font = new Font(open.Font, FontStyle.Bold);
             _auto = new ToolStripMenuItem("Запускать с Windows", null, delegate
             {
                 // The state is read back from the registry after toggling, so the check mark shows
                 // what was actually written even if the write failed silently.
-                FenneroSetup.SetAutostart(!FenneroSetup.IsAutostart());
-                _auto.Checked = FenneroSetup.IsAutostart();
+                SetAutostart(!IsAutostart());
+                _auto.Checked = IsAutostart();
             });
-            _auto.Checked = FenneroSetup.IsAutostart();
-            ToolStripMenuItem version = new ToolStripMenuItem("Версия: " + Version, null, delegate { FenneroSetup.LaunchBrowser(); });
+            _auto.Checked = IsAutostart();
+            ToolStripMenuItem version = new ToolStripMenuItem("Версия: " + Version, null, delegate { LaunchBrowser(); });
             ToolStripMenuItem uninstall = new ToolStripMenuItem("Удалить valdabex", null, delegate
             {
                 // Uninstall starts the delayed removal of the files, and ExitThread then ends the loop
                 // so the exe is unlocked before cmd.exe deletes it.
-                FenneroSetup.Uninstall(false, true);
+                Uninstall(false, true);
                 ExitThread();
             });
             ToolStripMenuItem exit = new ToolStripMenuItem("Выход", null, delegate { ExitThread(); });
@@ -572,7 +572,7 @@ internal static class FenneroSetup
             _icon.Text = "valdabex — защищённый мессенджер";
             _icon.ContextMenuStrip = menu;
             _icon.Visible = true;
-            _icon.DoubleClick += delegate { FenneroSetup.LaunchBrowser(); };
+            _icon.DoubleClick += delegate { LaunchBrowser(); };
         }
 
         protected override void ExitThreadCore()
